@@ -99,7 +99,7 @@ namespace NationalInstruments.TestStand.Utility
             {
                 return true;
             }
-            else if (waitResult == Win32.WAIT_ABANDONED_0 || waitResult == Win32.WAIT_TIMEOUT)
+            else if (waitResult == Win32.WAIT_ABANDONED || waitResult == Win32.WAIT_TIMEOUT)
             {
                 return false;
             }
