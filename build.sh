@@ -2,6 +2,7 @@
 # ./build.sh builds everything; ./build.sh test also runs every test under Mono inside Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")"
+gcc -shared -fPIC -O2 -Wall -o stubs/win32/libwin32.so stubs/win32/win32.c
 dotnet build NationalInstruments.slnx -nologo -v quiet -clp:ErrorsOnly
 [ "${1:-}" = test ] || exit 0
 # The runner runs from the tests' own folder: Mono gives a new AppDomain the default domain's base folder, and the
