@@ -9,15 +9,13 @@ dotnet build NationalInstruments.slnx -nologo -v quiet -clp:ErrorsOnly
 # TestStand Utility launches applications in new domains.
 mkdir -p tests/bin
 cp "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* tests/bin/
-cp -r tests/*/bin/Debug/* tests/bin/
+for output in tests/*/bin/Debug; do cp -r "$output"/. tests/bin/; done
 log=$(mktemp)
 status=0
 (cd tests/bin && xvfb-run -a mono xunit.console.exe *.Tests.dll -noshadow -noappdomain) 2>&1 | tee "$log" || status=$?
-summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
+# One summary line per test assembly: "Total: N, Errors: N, Failed: N, Skipped: N".
+read -r total errors failed skipped < <(grep -oE 'Total: *[0-9]+, Errors: *[0-9]+, Failed: *[0-9]+, Skipped: *[0-9]+' "$log" |
+  awk -F'[^0-9]+' '{ t += $2; e += $3; f += $4; s += $5; n++ } END { print (n ? t : -1), e + 0, f + 0, s + 0 }')
 rm -f "$log"
-total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
-errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
-failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
-skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
-[ -n "$summary" ] && [ "$status" -eq 0 ] && [ "$failed" -eq 0 ] && [ "$errors" -eq 0 ]
+[ "$total" -ge 0 ] && [ "$status" -eq 0 ] && [ "$failed" -eq 0 ] && [ "$errors" -eq 0 ]

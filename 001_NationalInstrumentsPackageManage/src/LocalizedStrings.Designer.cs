@@ -147,6 +147,15 @@ namespace NationalInstruments.PackageManagement.Deployment {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The NI Store service returned an error..
+        /// </summary>
+        internal static string NIpkgDeploymentException_StoreApiFailed {
+            get {
+                return ResourceManager.GetString("NIpkgDeploymentException_StoreApiFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Fake Product.
         /// </summary>
         internal static string PackageManager_Packages_ProductName {

@@ -15,6 +15,7 @@ namespace NationalInstruments.PackageManagement.Deployment
             _feeds = new List<MediaFeedDefinition>();
             SourceDependenciesHandler = new SourceDependenciesHandler();
             OutputType = outputType;
+            PackageLocatorStrategies = new List<IPackageLocatorStrategy> { new PackageFromDownloadCacheStrategy(), new PackageFromOriginalSourceStrategy(), new PackageFromAvailableStrategy(), new PackageFromStoreStrategy(), new PackageFromCacheStrategy() };
         }
 
         /// <remarks>
