@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using NationalInstruments.PackageManagement.Core;
@@ -62,13 +63,66 @@ namespace NationalInstruments.PackageManagement.Core
         }
     }
 
-    // Reads a resource of a Windows executable by type and name. Filled in by the issue [online]; until then no file has one.
+    // Reads a Win32 resource of a Windows executable (a PE image) by its name and type: "#10" is the numeric id 10, as
+    // Win32 writes it, any other text a name (compared without case). The first language of the resource is taken.
     public static class ExeResourceHelper
     {
-        public static bool TryGetResourceFromExe(string exePath, string type, string name, out byte[] data)
+        public static bool TryGetResourceFromExe(string exePath, string resourceName, string resourceType, out byte[] data)
         {
             data = null;
-            return false;
+            try
+            {
+                byte[] file = File.ReadAllBytes(exePath);
+                if (file.Length < 64 || file[0] != 'M' || file[1] != 'Z')
+                    return false;
+                int header = BitConverter.ToInt32(file, 0x3C);
+                if (BitConverter.ToUInt32(file, header) != 0x4550)
+                    return false;
+                int sectionCount = BitConverter.ToUInt16(file, header + 6), optionalHeader = header + 24;
+                int sectionTable = optionalHeader + BitConverter.ToUInt16(file, header + 20);
+                // The resource table is the third data directory of the optional header (PE32 or PE32+).
+                uint resourceRva = BitConverter.ToUInt32(file, optionalHeader + (BitConverter.ToUInt16(file, optionalHeader) == 0x20B ? 112 : 96) + 16);
+                Func<uint, int> offsetOf = rva =>
+                {
+                    for (int section = sectionTable; section < sectionTable + 40 * sectionCount; section += 40)
+                    {
+                        uint start = BitConverter.ToUInt32(file, section + 12);
+                        if (rva >= start && rva < start + Math.Max(BitConverter.ToUInt32(file, section + 8), BitConverter.ToUInt32(file, section + 16)))
+                            return (int)(rva - start + BitConverter.ToUInt32(file, section + 20));
+                    }
+                    return -1;
+                };
+                int root = resourceRva == 0 ? -1 : offsetOf(resourceRva);
+                int typeDirectory = root < 0 ? -1 : Child(file, root, root, resourceType);
+                int nameDirectory = typeDirectory < 0 ? -1 : Child(file, root, typeDirectory, resourceName);
+                int dataEntry = nameDirectory < 0 ? -1 : Child(file, root, nameDirectory, null);
+                int offset = dataEntry < 0 ? -1 : offsetOf(BitConverter.ToUInt32(file, dataEntry));
+                if (offset < 0)
+                    return false;
+                data = new byte[BitConverter.ToUInt32(file, dataEntry + 4)];
+                Array.Copy(file, offset, data, 0, data.Length);
+                return true;
+            }
+            catch (Exception e) when (e is IOException || e is ArgumentException || e is UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
+        // Where the entry of a resource directory that key names (any entry when key is null) points, or -1.
+        private static int Child(byte[] file, int root, int directory, string key)
+        {
+            int entries = BitConverter.ToUInt16(file, directory + 12) + BitConverter.ToUInt16(file, directory + 14);
+            for (int entry = directory + 16; entry < directory + 16 + 8 * entries; entry += 8)
+            {
+                uint id = BitConverter.ToUInt32(file, entry);
+                int name = root + (int)(id & 0x7FFFFFFF);
+                bool matches = key == null || ((id & 0x80000000) == 0 ? key == "#" + id
+                    : string.Equals(Encoding.Unicode.GetString(file, name + 2, 2 * BitConverter.ToUInt16(file, name)), key, StringComparison.OrdinalIgnoreCase));
+                if (matches)
+                    return root + (int)(BitConverter.ToUInt32(file, entry + 4) & 0x7FFFFFFF);
+            }
+            return -1;
         }
     }
 }
