@@ -85,11 +85,14 @@ namespace NationalInstruments.PackageManagement.Core
 
         #region State
 
+        // The configuration keys; a key given twice has its last value.
         internal static Dictionary<string, string> ReadConfiguration()
         {
             string file = Path.Combine(StateDirectory, "config.conf");
-            return (File.Exists(file) ? File.ReadAllLines(file) : new string[0]).Where(line => line.Contains("="))
-                .ToDictionary(line => line.Substring(0, line.IndexOf('=')).Trim(), line => line.Substring(line.IndexOf('=') + 1).Trim());
+            var configuration = new Dictionary<string, string>();
+            foreach (string line in (File.Exists(file) ? File.ReadAllLines(file) : new string[0]).Where(line => line.Contains("=")))
+                configuration[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+            return configuration;
         }
 
         internal static List<FeedConfiguration> ReadFeedConfigurations()

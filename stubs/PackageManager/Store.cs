@@ -104,7 +104,7 @@ namespace NationalInstruments.PackageManagement.Store
             var results = _items.Select(item => new StorePackageSearchResult
             {
                 MatchedPackages = Installers(item).SelectMany(installer => installer.Updates ?? new List<StoreItemUpdate>())
-                    .Where(update => update.PackageName == parameters.PackageName).Select(update => new StorePackage { Name = update.PackageName, Version = update.PackageVersion }).ToList(),
+                    .Where(update => update.PackageName == parameters.PackageName).Select(update => new StorePackage { Version = update.PackageVersion }).ToList(),
                 Feeds = Installers(item).Where(installer => (installer.Updates ?? new List<StoreItemUpdate>()).Any(update => update.PackageName == parameters.PackageName))
                     .SelectMany(installer => installer.Repositories ?? new List<StoreFeed>()).ToList(),
             }).Where(result => result.MatchedPackages.Any()).ToList();
@@ -197,7 +197,6 @@ namespace NationalInstruments.PackageManagement.Store.Models
 
     public class StorePackage
     {
-        public string Name { get; set; }
         public string Version { get; set; }
     }
 

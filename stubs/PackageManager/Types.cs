@@ -215,13 +215,12 @@ namespace NationalInstruments.PackageManagement.Core
 
     public class FeedConfiguration
     {
-        // trusted is kept as given; the stand-in checks no signatures.
+        // The stand-in checks no signatures, so it does not keep trusted.
         public FeedConfiguration(string name, string uri, bool enabled = true, bool trusted = false)
         {
             Name = name;
             Uri = uri;
             Enabled = enabled;
-            Trusted = trusted;
         }
 
         public string Name { get; }
@@ -229,8 +228,6 @@ namespace NationalInstruments.PackageManagement.Core
         public string Uri { get; }
 
         public bool Enabled { get; }
-
-        public bool Trusted { get; }
     }
 
     public class PackageFeedReference

@@ -149,7 +149,8 @@ uint32_t GetFileSize(HANDLE_DATA *handle, uint32_t *high)
     int64_t size;
     if (!GetFileSizeEx(handle, &size)) return 0xFFFFFFFF;
     *high = (uint32_t)(size >> 32);
-    return done((int)(uint32_t)size, 0), (uint32_t)size;
+    errno = 0;
+    return (uint32_t)size;
 }
 
 int GetFileTime(HANDLE_DATA *handle, FILETIME *creation, FILETIME *access, FILETIME *write)

@@ -123,6 +123,5 @@ namespace NationalInstruments.TestStand.Interop.API
         {
             return new PropertyObject(valueType, asArray);
         }
-
     }
 }
