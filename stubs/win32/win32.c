@@ -51,6 +51,9 @@ static int done(int result, int error) { errno = error; return result; }
 
 static void *done_handle(void *handle, int error) { errno = error; return handle; }
 
+/* Whether handle is an open handle of that type: 0, INVALID_HANDLE_VALUE and other types are not. */
+static int is_open(HANDLE_DATA *handle, int type) { return handle != NULL && handle != INVALID_HANDLE && handle->type == type; }
+
 /* The Win32 error for the errno that a POSIX call on path left. */
 static int win32_error(int error, const char *path)
 {
@@ -120,7 +123,9 @@ void *CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *secu
 {
     static const int create[] = { 0, O_CREAT | O_EXCL, O_CREAT | O_TRUNC, 0, O_CREAT, O_TRUNC };
     char path[4096];
-    int mode = (access & 0x40000000) ? ((access & 0x80000000) ? O_RDWR : O_WRONLY) : O_RDONLY;
+    /* Writing is asked by GENERIC_WRITE, GENERIC_ALL or FILE_WRITE_DATA (in FILE_GENERIC_WRITE), reading likewise. */
+    int writing = (access & 0x50000002) != 0, reading = (access & 0x90000001) != 0;
+    int mode = writing ? (reading ? O_RDWR : O_WRONLY) : O_RDONLY;
     int fd = open(path_of(name, path, sizeof path), mode | (disposition <= 5 ? create[disposition] : 0), 0666);
     if (fd < 0) return done_handle(INVALID_HANDLE, win32_error(errno, path));
     HANDLE_DATA *handle = calloc(1, sizeof *handle);
@@ -131,6 +136,8 @@ void *CreateFileW(const WCHAR *name, uint32_t access, uint32_t share, void *secu
 
 int WriteFile(HANDLE_DATA *handle, const void *buffer, uint32_t count, uint32_t *written, void *overlapped)
 {
+    *written = 0;
+    if (!is_open(handle, FILE_HANDLE)) return done(0, ERROR_INVALID_HANDLE);
     ssize_t n = write(handle->fd, buffer, count);
     *written = n < 0 ? 0 : (uint32_t)n;
     return n < 0 ? done(0, win32_error(errno, "")) : done(1, 0);
@@ -139,7 +146,7 @@ int WriteFile(HANDLE_DATA *handle, const void *buffer, uint32_t count, uint32_t 
 int GetFileSizeEx(HANDLE_DATA *handle, int64_t *size)
 {
     struct stat st;
-    if (fstat(handle->fd, &st) != 0) return done(0, ERROR_INVALID_HANDLE);
+    if (!is_open(handle, FILE_HANDLE) || fstat(handle->fd, &st) != 0) return done(0, ERROR_INVALID_HANDLE);
     *size = st.st_size;
     return done(1, 0);
 }
@@ -156,7 +163,7 @@ uint32_t GetFileSize(HANDLE_DATA *handle, uint32_t *high)
 int GetFileTime(HANDLE_DATA *handle, FILETIME *creation, FILETIME *access, FILETIME *write)
 {
     struct stat st;
-    if (fstat(handle->fd, &st) != 0) return done(0, ERROR_INVALID_HANDLE);
+    if (!is_open(handle, FILE_HANDLE) || fstat(handle->fd, &st) != 0) return done(0, ERROR_INVALID_HANDLE);
     *creation = filetime_of(st.st_ctim);
     *access = filetime_of(st.st_atim);
     *write = filetime_of(st.st_mtim);
@@ -279,12 +286,12 @@ void *FindFirstFileW(const WCHAR *name, FIND_DATA *data)
 
 int FindNextFileW(HANDLE_DATA *handle, FIND_DATA *data)
 {
-    return handle->type == FIND_HANDLE ? find_next(handle, data) : done(0, ERROR_INVALID_HANDLE);
+    return is_open(handle, FIND_HANDLE) ? find_next(handle, data) : done(0, ERROR_INVALID_HANDLE);
 }
 
 int FindClose(HANDLE_DATA *handle)
 {
-    if (handle == INVALID_HANDLE || handle->type != FIND_HANDLE) return done(0, ERROR_INVALID_HANDLE);
+    if (!is_open(handle, FIND_HANDLE)) return done(0, ERROR_INVALID_HANDLE);
     closedir(handle->dir);
     free(handle);
     return done(1, 0);
@@ -303,7 +310,18 @@ int GetLongPathNameW(const WCHAR *shortPath, WCHAR *longPath, int length)
 }
 
 /* A named mutex is two lock files: every open handle holds a shared lock on "<name>.handles" (so a creator that
- * cannot lock it exclusively knows the name exists), and the owner holds an exclusive lock on "<name>.owner". */
+ * cannot lock it exclusively knows the name exists), and the owner holds an exclusive lock on "<name>.owner" and keeps
+ * a byte in it while it owns the mutex. A byte found there by the next owner means that the last owner ended without
+ * releasing it: the mutex was abandoned. */
+static uint32_t take_ownership(HANDLE_DATA *handle)
+{
+    struct stat st;
+    int abandoned = fstat(handle->lockFd, &st) == 0 && st.st_size > 0;
+    if (!abandoned) pwrite(handle->lockFd, "1", 1, 0);
+    handle->owned = 1;
+    return abandoned ? 0x80 : 0;
+}
+
 void *CreateMutex(void *security, int initialOwner, const WCHAR *name)
 {
     char mutexName[1024], path[4096];
@@ -330,28 +348,33 @@ void *CreateMutex(void *security, int initialOwner, const WCHAR *name)
         free(handle);
         return done_handle(NULL, error);
     }
-    if (initialOwner && !exists && flock(handle->lockFd, LOCK_EX) == 0) handle->owned = 1;
+    if (!exists) ftruncate(handle->lockFd, 0);
+    if (initialOwner && !exists && flock(handle->lockFd, LOCK_EX) == 0) take_ownership(handle);
     return done_handle(handle, exists ? ERROR_ALREADY_EXISTS : 0);
 }
 
 uint32_t WaitForSingleObject(HANDLE_DATA *handle, uint32_t milliseconds)
 {
     struct timespec start, now, pause = { 0, 1000000 };
-    if (handle == NULL || handle == INVALID_HANDLE || handle->type != MUTEX_HANDLE) return done(-1, ERROR_INVALID_HANDLE), 0xFFFFFFFF;
+    if (!is_open(handle, MUTEX_HANDLE)) return done(-1, ERROR_INVALID_HANDLE), 0xFFFFFFFF;
     clock_gettime(CLOCK_MONOTONIC, &start);
     while (!handle->owned && flock(handle->lockFd, LOCK_EX | (milliseconds == 0xFFFFFFFF ? 0 : LOCK_NB)) != 0) {
         clock_gettime(CLOCK_MONOTONIC, &now);
         if ((now.tv_sec - start.tv_sec) * 1000 + (now.tv_nsec - start.tv_nsec) / 1000000 >= milliseconds) return done(0, 0), 0x102;
         nanosleep(&pause, NULL);
     }
-    handle->owned++;
-    return done(0, 0), 0;
+    uint32_t result = handle->owned ? (handle->owned++, 0) : take_ownership(handle);
+    return done(0, 0), result;
 }
 
 int ReleaseMutex(HANDLE_DATA *handle)
 {
-    if (handle == NULL || handle->type != MUTEX_HANDLE || handle->owned == 0) return done(0, ERROR_NOT_OWNER);
-    if (--handle->owned == 0) flock(handle->lockFd, LOCK_UN);
+    if (!is_open(handle, MUTEX_HANDLE)) return done(0, ERROR_INVALID_HANDLE);
+    if (handle->owned == 0) return done(0, ERROR_NOT_OWNER);
+    if (--handle->owned == 0) {
+        ftruncate(handle->lockFd, 0);
+        flock(handle->lockFd, LOCK_UN);
+    }
     return done(1, 0);
 }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -134,6 +136,44 @@ namespace TestStandUtility.Tests
             Assert.Throws<System.ComponentModel.Win32Exception>(() => Win32Wrap.ReleaseMutex(first));
             Win32Wrap.CloseHandle(first);
             Win32Wrap.CloseHandle(second);
+        }
+
+        [Fact]
+        public void MutexOfAProcessThatEndedOwningItIsAbandoned()
+        {
+            string name = "TestStandUtility-" + Guid.NewGuid().ToString("N");
+            IntPtr mutex = Win32Wrap.CreateMutex(name);
+            // Another process (Mono's C# shell) takes the mutex and ends without releasing it.
+            string take = $"print(NationalInstruments.TestStand.Utility.Win32Wrap.WaitForSingleObject(NationalInstruments.TestStand.Utility.Win32Wrap.CreateMutex(\"{name}\")));";
+            ProcessStartInfo start = new ProcessStartInfo("csharp", $"-r:'{typeof(Win32Wrap).Assembly.Location}' -e '{take}'")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            using (Process owner = Process.Start(start))
+            {
+                Assert.Equal("True", owner.StandardOutput.ReadToEnd().Trim());
+                owner.WaitForExit();
+            }
+
+            Assert.False(Win32Wrap.WaitForSingleObject(mutex, 1000));
+            Assert.True(Win32Wrap.ReleaseMutex(mutex));
+            Assert.True(Win32Wrap.WaitForSingleObject(mutex, 1000));
+            Assert.True(Win32Wrap.ReleaseMutex(mutex));
+            Win32Wrap.CloseHandle(mutex);
+        }
+
+        [Fact]
+        public void InvalidHandlesFailWithErrorInvalidHandle()
+        {
+            foreach (IntPtr handle in new[] { IntPtr.Zero, Win32.INVALID_HANDLE_VALUE })
+            {
+                Assert.Equal(6, Assert.Throws<Win32Exception>(() => Win32Wrap.WriteFile(handle, new byte[1])).NativeErrorCode);
+                Assert.Equal(6, Assert.Throws<Win32Exception>(() => Win32Wrap.GetFileSizeEx(handle)).NativeErrorCode);
+                Assert.Equal(6, Assert.Throws<Win32Exception>(() => Win32Wrap.GetFileSize(handle)).NativeErrorCode);
+                Assert.Equal(6, Assert.Throws<Win32Exception>(() => Win32Wrap.WaitForSingleObject(handle)).NativeErrorCode);
+                Assert.Equal(6, Assert.Throws<Win32Exception>(() => Win32Wrap.ReleaseMutex(handle)).NativeErrorCode);
+            }
         }
 
         [Fact]

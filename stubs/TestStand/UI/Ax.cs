@@ -1,6 +1,6 @@
 // Stand-in for TestStand's UI.Ax interop assembly (NI's ActiveX controls wrapped for Windows Forms): plain controls with
 // the members the TestStand Utility calls. The AxApplicationMgr's ConfigFile is TestStandUI.cfg in the engine's
-// configuration folder (see the API stand-in), read when the manager is created and written by WriteFile.
+// configuration folder (see the API stand-in), read the first time ConfigFile is used and written by WriteFile.
 using System.IO;
 using System.Windows.Forms;
 using NationalInstruments.TestStand.Interop.API;
