@@ -104,12 +104,16 @@ namespace NationalInstruments.PackageManagement.Core
     public class NIPkgException : Exception
     {
         public NIPkgException(int errorCode, PackageManager packageManager, IEnumerable<string> arguments = null, IEnumerable<Exception> innerExceptions = null)
-            : base(Describe(errorCode, arguments), innerExceptions?.FirstOrDefault())
+            : base(Describe(errorCode, arguments), InnerExceptionOf(innerExceptions?.ToList()))
         {
             ErrorCode = errorCode;
         }
 
         public int ErrorCode { get; }
+
+        // One inner exception as it is; more than one together in an AggregateException.
+        private static Exception InnerExceptionOf(List<Exception> innerExceptions) =>
+            innerExceptions?.Count > 1 ? new AggregateException(innerExceptions) : innerExceptions?.FirstOrDefault();
 
         internal static string Describe(int errorCode, IEnumerable<string> arguments)
         {
@@ -140,13 +144,14 @@ namespace NationalInstruments.PackageManagement.Core
 
         public string Architecture { get; }
 
-        // "name" or "name=version".
-        public string PackageString => string.IsNullOrEmpty(Version) ? PackageName : PackageName + "=" + Version;
+        // "name" or "name=version", the name followed by ":architecture" when the id has one ("name:windows_x64=1.0").
+        public string PackageString => (string.IsNullOrEmpty(Architecture) ? PackageName : PackageName + ":" + Architecture)
+            + (string.IsNullOrEmpty(Version) ? "" : "=" + Version);
 
         internal static PackageId Parse(string packageString)
         {
-            string[] parts = packageString.Split('=');
-            return new PackageId(parts[0].Trim(), parts.Length > 1 ? parts[1].Trim() : null, null);
+            string[] parts = packageString.Split('='), name = parts[0].Split(':');
+            return new PackageId(name[0].Trim(), parts.Length > 1 ? parts[1].Trim() : null, name.Length > 1 ? name[1].Trim() : null);
         }
 
         internal bool Matches(PackageMetadata package)

@@ -133,6 +133,21 @@ namespace Deployment.Tests
         }
 
         [Fact]
+        public async Task ExportPicksTheNamedArchitectureOfAPackage()
+        {
+            string feed = nipkg.Feed("source", PackageManagerFixture.Package("dual-arch", "1.0.0", architecture: "windows_x86"), PackageManagerFixture.Package("dual-arch", "1.0.0"));
+            var source = new FeedPackageSource(new PackageId("dual-arch", "1.0.0", "windows_x64"), feed);
+            using (var deployment = new PackageDeployment("Suite", "", new SelfContainedProduct("Dual", "", "1", source)))
+            {
+                await deployment.Export(nipkg.Output, null, CancellationToken.None);
+            }
+
+            Assert.Equal("windows_x64", Assert.Single(Suite(nipkg.Output).SuiteContents).Architecture);
+            Assert.Equal(new[] { "dual-arch_1.0.0_windows_x64.nipkg" },
+                Directory.GetFiles(Path.Combine(nipkg.Output, "pool"), "dual-arch*").Select(Path.GetFileName));
+        }
+
+        [Fact]
         public async Task ExportFailures()
         {
             Directory.CreateDirectory(nipkg.Output);

@@ -39,12 +39,12 @@ namespace Deployment.Tests
 
         public string DownloadCache => Path.Combine(Root, "appdata", "NI Package Manager", "Downloads");
 
-        public static string Package(string name, string version, string depends = null, string plugin = null)
+        public static string Package(string name, string version, string depends = null, string plugin = null, string architecture = "windows_x64")
         {
-            return "Package: " + name + "\nVersion: " + version + "\nArchitecture: windows_x64" + (depends == null ? "" : "\nDepends: " + depends) + (plugin == null ? "" : "\nPlugin: " + plugin);
+            return "Package: " + name + "\nVersion: " + version + "\nArchitecture: " + architecture + (depends == null ? "" : "\nDepends: " + depends) + (plugin == null ? "" : "\nPlugin: " + plugin);
         }
 
-        public static string FileName(string stanza) => stanza.Split('\n')[0].Substring(9) + "_" + stanza.Split('\n')[1].Substring(9) + "_windows_x64.nipkg";
+        public static string FileName(string stanza) => stanza.Split('\n')[0].Substring(9) + "_" + stanza.Split('\n')[1].Substring(9) + "_" + stanza.Split('\n')[2].Substring(14) + ".nipkg";
 
         // A feed folder with a package file for each stanza and its Packages index.
         public string Feed(string path, params string[] stanzas)

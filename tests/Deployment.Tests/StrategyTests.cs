@@ -127,6 +127,21 @@ namespace Deployment.Tests
         }
 
         [Fact]
+        public async Task PackageThatNoStrategyLocatesCarriesEachStrategysCause()
+        {
+            nipkg.Install(feed, App);
+            File.Delete(Path.Combine(feed, PackageManagerFixture.FileName(App)));
+            File.Delete(Path.Combine(nipkg.State, "installed", PackageManagerFixture.FileName(App)));
+            using (var deployment = new PackageDeployment("Suite", "", new SelfContainedProduct("App", "", "1", new PackageDependenciesSource(new PackageId("app"), SourceOutputType.SelfContained))))
+            {
+                var error = await Assert.ThrowsAsync<AggregateException>(() => deployment.Export(nipkg.Output, null, CancellationToken.None));
+                var notLocated = error.Flatten().InnerExceptions.OfType<DeploymentCouldNotLocatePackageException>().Single();
+                Assert.Equal(new[] { typeof(PackageFromDownloadCacheException), typeof(PackageFromOriginalSourceException), typeof(PackageFromAvailableFeedsException), typeof(PackageFromStoreApiException), typeof(PackageFromInstalledCacheException) },
+                    Assert.IsType<AggregateException>(notLocated.InnerException).InnerExceptions.Select(cause => cause.GetType()));
+            }
+        }
+
+        [Fact]
         public async Task StoreStrategyWithoutAStore()
         {
             var strategy = new PackageFromStoreStrategy();
