@@ -273,8 +273,9 @@ namespace NationalInstruments.TestStand.Utility
                                 if (newState != FormWindowState.Normal) 
                                 {
                                     // Preserve the visibility of the form but give it a new window state
-                                    form.Visible = true;
+                                    bool visible = form.Visible;
                                     form.WindowState = newState;
+                                    form.Visible = visible;
                                 }
                             }
                         }

@@ -101,7 +101,7 @@ namespace NationalInstruments.TestStand.Utility
             try
             {
                 handle = Win32Wrap.CreateFileW_Long(this.FullName,
-                    Win32.FileAccess.GENERIC_READ, Win32.FileShare.FILE_SHARE_READ, 
+                    Win32.FileAccess.GENERIC_READ, Win32.FileShare.FILE_SHARE_READ | Win32.FileShare.FILE_SHARE_WRITE, 
                     IntPtr.Zero, Win32.CreationDisposition.OPEN_EXISTING,
                     Win32.FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
                 if (handle == Win32.INVALID_HANDLE_VALUE)
@@ -136,7 +136,7 @@ namespace NationalInstruments.TestStand.Utility
 
                 // 1) Open the file
                 handle = Win32Wrap.CreateFileW_Long(this.FullName,
-                    Win32.FileAccess.GENERIC_READ, Win32.FileShare.FILE_SHARE_READ, 
+                    Win32.FileAccess.GENERIC_READ, Win32.FileShare.FILE_SHARE_READ | Win32.FileShare.FILE_SHARE_WRITE, 
                     IntPtr.Zero, Win32.CreationDisposition.OPEN_EXISTING,
                     Win32.FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
                 if (handle == Win32.INVALID_HANDLE_VALUE)

@@ -95,11 +95,11 @@ namespace NationalInstruments.TestStand.Utility
         {
             uint waitResult = Win32.WaitForSingleObject(mutex, timeout);
 
-            if (waitResult == Win32.WAIT_OBJECT_0)
+            if (waitResult == Win32.WAIT_OBJECT_0 || waitResult == Win32.WAIT_ABANDONED)
             {
                 return true;
             }
-            else if (waitResult == Win32.WAIT_ABANDONED || waitResult == Win32.WAIT_TIMEOUT)
+            else if (waitResult == Win32.WAIT_TIMEOUT)
             {
                 return false;
             }

@@ -39,7 +39,6 @@ namespace TestStandUtility.Tests
         [Fact]
         public void BoundsSavedByOneApplicationManagerLoadInTheNext()
         {
-            // Mono under Xvfb keeps every form in the Normal window state, so the maximized path does not run here.
             using (new TestStandEnvironment())
             {
                 Form form = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(10, 20, 300, 200) };
@@ -52,6 +51,13 @@ namespace TestStandUtility.Tests
                 Assert.Equal(new Rectangle(10, 20, 300, 200), loadedForm.Bounds);
                 Assert.Equal(FormWindowState.Normal, loadedForm.WindowState);
                 Assert.Equal(new Rectangle(1, 2, 30, 40), loadedPanel.Bounds);
+
+                // A saved maximized state reaches a form that is not shown yet, and leaves it hidden.
+                LayoutPersister.SaveBounds(new AxApplicationMgr(), "Maximized", new Form { WindowState = FormWindowState.Maximized });
+                Form hiddenForm = new Form();
+                LayoutPersister.LoadBounds(new AxApplicationMgr(), "Maximized", hiddenForm);
+                Assert.Equal(FormWindowState.Maximized, hiddenForm.WindowState);
+                Assert.False(hiddenForm.Visible);
             }
         }
     }

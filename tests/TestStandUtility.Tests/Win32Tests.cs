@@ -156,7 +156,8 @@ namespace TestStandUtility.Tests
                 owner.WaitForExit();
             }
 
-            Assert.False(Win32Wrap.WaitForSingleObject(mutex, 1000));
+            // The abandoned mutex is owned by the waiter, which releases it.
+            Assert.True(Win32Wrap.WaitForSingleObject(mutex, 1000));
             Assert.True(Win32Wrap.ReleaseMutex(mutex));
             Assert.True(Win32Wrap.WaitForSingleObject(mutex, 1000));
             Assert.True(Win32Wrap.ReleaseMutex(mutex));
