@@ -70,17 +70,18 @@ namespace NationalInstruments.TestStand.Utility
                 }
 
                 Engine engine = new EngineClass();
+                AppDomain domain = null;
                 try
                 {
-                    AppDomain domain = AppDomain.CreateDomain("TestStandAppDomain");
+                    domain = AppDomain.CreateDomain("TestStandAppDomain");
                     Object o = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName);
                     TestStandApplication testStandApplication = o as TestStandApplication;
                     retVal = testStandApplication.CallEntryPointReturnCode(entryPoint, args);
-
-                    AppDomain.Unload(domain);
                 }
                 finally
                 {
+                    if (domain != null)
+                        AppDomain.Unload(domain);
                     CleanUpAfterNewAppDomainFinished(engine);
                 }
             }
@@ -100,9 +101,10 @@ namespace NationalInstruments.TestStand.Utility
             }
 
             Engine engine = new EngineClass();
+            AppDomain domain = null;
             try
             {
-                AppDomain domain = AppDomain.CreateDomain("TestStandAppDomain");
+                domain = AppDomain.CreateDomain("TestStandAppDomain");
                 Object o = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName);
                 TestStandApplication testStandApplication = o as TestStandApplication;
 
@@ -114,11 +116,11 @@ namespace NationalInstruments.TestStand.Utility
                 {
                     testStandApplication.CallEntryPoint(entryPointWithArgs, args);
                 }
-
-                AppDomain.Unload(domain);
             }
             finally
             {
+                if (domain != null)
+                    AppDomain.Unload(domain);
                 CleanUpAfterNewAppDomainFinished(engine);
             }
         }

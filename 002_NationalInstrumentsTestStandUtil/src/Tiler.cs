@@ -55,7 +55,7 @@ namespace NationalInstruments.TestStand.Utility
 			{
 				int x, y;
 				GetTilePosition(tileIndex, out x, out y);
-				((Form) enumerator.Current).Bounds = new Rectangle(x * sizeX, y * sizeY, sizeX, sizeY);
+				((Form) enumerator.Current).Bounds = new Rectangle(bounds.X + x * sizeX, bounds.Y + y * sizeY, sizeX, sizeY);
 				tileIndex++;
 			}
 		}
