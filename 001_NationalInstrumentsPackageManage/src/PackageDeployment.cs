@@ -489,7 +489,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                     var mediaProductDefinition = await exportProductTask;
                     mediaSuiteDefinition.SuiteContents.Add(mediaProductDefinition);
                 }
-                catch (Exception)
+                catch (Exception) when (exportProductTask.Exception != null)
                 {
                     throw new AggregateException(
                     new NIPkgException(NIPkgConstants.kNIPkg_WarningProductDidNotExport, exportInfo.PackageManager, new[]

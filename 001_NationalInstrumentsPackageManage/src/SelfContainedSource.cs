@@ -62,6 +62,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                 {
                     throw downloadDependenciesTask.Exception;
                 }
+                throw;
             }
         }
 
@@ -163,6 +164,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                 {
                     throw getDependenciesFeedsTask.Exception;
                 }
+                throw;
             }
             return feeds.Values.ToList();
         }

@@ -177,6 +177,25 @@ namespace Deployment.Tests
         }
 
         [Fact]
+        public async Task ExportCancelledWhileItsPackagesAreExportedStopsTheProduct()
+        {
+            nipkg.Register("source", nipkg.Feed("source", App, Lib, Eula));
+            nipkg.Configure("nipkg.proxy", "http://localhost:3128");
+            var exported = new List<string>();
+            var source = new PackageDependenciesSource(new PackageId("app"), SourceOutputType.SelfContained) { AvailableDependencies = true };
+            using (var cancellation = new CancellationTokenSource())
+            using (var deployment = new PackageDeployment("Suite", "", new SelfContainedProduct("App", "", "1", source)))
+            {
+                // The product's downloads (after NI Package Manager's own packages) ask for the proxy: the caller cancels there.
+                deployment.ProxyAuthenticationRequired += (sender, e) => { e.Handled = true; if (exported.Contains("ni-package-manager")) cancellation.Cancel(); };
+                deployment.PackageExported += (sender, e) => exported.Add(e.ExportedPackage.PackageName);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => deployment.Export(nipkg.Output, null, cancellation.Token));
+            }
+
+            Assert.DoesNotContain("app", exported);
+        }
+
+        [Fact]
         public async Task DotNetFrameworkFeedIsRegisteredForTheExportAndProxyAuthenticationReachesTheCaller()
         {
             // A package that only the deployment-support feed of the .NET Framework holds.
