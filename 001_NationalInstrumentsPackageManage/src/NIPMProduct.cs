@@ -44,8 +44,8 @@ namespace NationalInstruments.PackageManagement.Deployment
                 try
                 {
                     await PackageManagerHelper.AddFeedConfigurationsAsync(feeds, exportInfo.PackageManager);
-                    await PackageManagerHelper.UpdateFeedAsync(exportInfo.PackageManager, feedNames);
                     shouldDispose = true;
+                    await PackageManagerHelper.UpdateFeedAsync(exportInfo.PackageManager, feedNames);
                     _isDeployingFeed = true;
                     return await base.Export(exportInfo, productProgressReporter);
                 }

@@ -167,6 +167,16 @@ namespace Deployment.Tests
                 Assert.Contains("'Missing'", productError.Message);
             }
 
+            // NI Package Manager's deployment feed that cannot be read is unregistered again; its packages come from a registered feed.
+            string nipm = Path.Combine(nipkg.Root, "feeds", "nipm");
+            Directory.Move(Path.Combine(nipkg.Support, "ni-package-manager-packages"), nipm);
+            nipkg.Register("nipm", nipm);
+            using (var deployment = new PackageDeployment("Suite", "", new DynamicProduct("App", "", "1", new FeedPackageSource(new PackageId("app"), feed))))
+            {
+                await deployment.Export(Path.Combine(nipkg.Root, "output4"), null, CancellationToken.None);
+            }
+            Assert.Equal(new[] { "nipm" }, nipkg.RegisteredFeedNames());
+
             // Without NI Package Manager's deployment-support folder nothing is exported.
             Microsoft.Win32.Registry.SetValue(PackageManagerFixture.NipkgKey, "DeploymentSupport", "");
             using (var deployment = new PackageDeployment("Suite", "", new DynamicProduct("App", "", "1", new FeedPackageSource(new PackageId("app"), feed))))
