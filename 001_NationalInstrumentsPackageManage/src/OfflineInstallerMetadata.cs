@@ -36,7 +36,7 @@ namespace NationalInstruments.PackageManagement.Deployment
 
         static bool IsValidOfflineInstaller(string installerPath, PackageManager packageManager, out Version schemaVersion)
         {
-            var suiteFile = Path.Combine(Path.GetDirectoryName(installerPath), SuiteFileRelativePath);
+            var suiteFile = Path.Combine(Directory.Exists(installerPath) ? installerPath : Path.GetDirectoryName(installerPath), SuiteFileRelativePath);
             if (IsValidSuiteFile(suiteFile, out schemaVersion))
             {
                 if (schemaVersion != null && schemaVersion > DeploymentConstants.HighestSupportedInstallerSchemaVersion)
@@ -78,7 +78,7 @@ namespace NationalInstruments.PackageManagement.Deployment
 
         public async Task<IEnumerable<DeployableProduct>> GetProductsListAsync(PackageManager packageManager, StoreApi unused, CancellationToken cancellationToken)
         {
-            var suiteFile = Path.Combine(Path.GetDirectoryName(InstallerPath), SuiteFileRelativePath);
+            var suiteFile = Path.Combine(Directory.Exists(InstallerPath) ? InstallerPath : Path.GetDirectoryName(InstallerPath), SuiteFileRelativePath);
             var dynamicContent = await Task.Run(
                 () =>
                 {

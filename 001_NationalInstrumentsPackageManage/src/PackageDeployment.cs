@@ -347,7 +347,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         {
             return Task.Run(() =>
             {
-                if (string.IsNullOrWhiteSpace(installerPath) || !File.Exists(installerPath))
+                if (string.IsNullOrWhiteSpace(installerPath) || (!File.Exists(installerPath) && !Directory.Exists(installerPath)))
                 {
                     return null;
                 }

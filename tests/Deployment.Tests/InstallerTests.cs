@@ -41,6 +41,9 @@ namespace Deployment.Tests
                 Assert.Equal(new[] { "app", "lib" }, MediaSuiteReader.ReadSuite(Path.Combine(again, "bin", "suite.dat"), null).SuiteContents.Single().Packages.Select(p => p.PackageName).OrderBy(n => n));
                 Assert.True(File.Exists(Path.Combine(again, "pool", "lib_2.0.0_windows_x64.nipkg")));
 
+                // The installer's folder, as a pre-installer directory, holds the same product.
+                Assert.Equal("App", Assert.Single(await deployment.GetDeployableProductsFromInstaller(nipkg.Output, CancellationToken.None)).ProductDefinition.Name);
+
                 using (var cancellation = new CancellationTokenSource())
                 {
                     cancellation.Cancel();
