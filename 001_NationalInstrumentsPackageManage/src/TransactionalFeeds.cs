@@ -53,7 +53,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         /// </summary>
         public async Task<string> RegisterFeedIfNeeded(string feedPath, string feedName)
         {
-            var registered = _registeredFeeds.FirstOrDefault(feed => string.Equals(Path.GetFullPath(feed.Uri), Path.GetFullPath(feedPath), StringComparison.OrdinalIgnoreCase));
+            var registered = _registeredFeeds.FirstOrDefault(feed => !feed.Uri.Contains("://") && string.Equals(Path.GetFullPath(feed.Uri), Path.GetFullPath(feedPath), StringComparison.OrdinalIgnoreCase));
             if (registered != null)
             {
                 return registered.Uri;
