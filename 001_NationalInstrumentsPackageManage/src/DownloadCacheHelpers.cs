@@ -25,7 +25,7 @@ namespace NationalInstruments.PackageManagement.Deployment
             }
 
             return System.IO.Path.Combine(
-                (string)Registry.GetValue(_registryKeyName, _niDataDirectoryKey, string.Empty),
+                (string)Registry.GetValue(_registryKeyName, _niDataDirectoryKey, string.Empty) ?? string.Empty,
                 "NI Package Manager",
                 "Downloads"
             );

@@ -104,7 +104,11 @@ namespace NationalInstruments.PackageManagement.Deployment
                 }
                 else
                 {
-                    deployableProducts.Add(DynamicProductCreator.CreateForNonSuite(item, StoreInstallerGuid));
+                    var product = DynamicProductCreator.CreateForNonSuite(item, StoreInstallerGuid);
+                    if (product != null)
+                    {
+                        deployableProducts.Add(product);
+                    }
                 }
             }
 
@@ -200,7 +204,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                     var secondVersion = new Version(y.UpdateVersion);
                     return firstVersion.CompareTo(secondVersion);
                 });
-                var latestUpdate = orderedUpdates.Last();
+                var latestUpdate = orderedUpdates.LastOrDefault();
                 return latestUpdate;
             }
         }

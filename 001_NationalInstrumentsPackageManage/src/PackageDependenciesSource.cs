@@ -50,6 +50,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         internal override async Task<Dictionary<PackageMetadata, string>> Export(DeploymentExportInformation exportInfo)
         {
             ProvidedPackages.Clear();
+            _feeds.Clear();
             var sourceDependencies = SourceDependenciesHandler.GetPaths();
             var allPackages = await PackageManagerHelper.ListDependenciesAsync(new[] { _mainPackage.PackageString }, sourceDependencies, !AvailableDependencies, !ExcludeEULAS, exportInfo.PackageManager);
             var packagesToExport = new List<PackageMetadata>();
