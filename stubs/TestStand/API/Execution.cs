@@ -1,4 +1,5 @@
-// Stand-in for TestStand's API (NI's product): the two types that 003's declarations of Execution name and nothing else has.
+// Stand-in for TestStand's API (NI's product): the two types that the project's declaration of Execution
+// (NationalInstruments.TestStand.Interop.API/Execution.cs) names and nothing else has.
 namespace NationalInstruments.TestStand.Interop.API
 {
     public interface Report
