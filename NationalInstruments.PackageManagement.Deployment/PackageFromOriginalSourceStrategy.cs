@@ -201,12 +201,12 @@ namespace NationalInstruments.PackageManagement.Deployment
             bool packageFound = false;
             EventHandler<PackageMetadataEventArgs> handler = (object sender, PackageMetadataEventArgs e) =>
             {
-                PackageId packageMedata = new PackageId(e.PackageMetadata.PackageName,
+                PackageId feedPackage = new PackageId(e.PackageMetadata.PackageName,
                                                         e.PackageMetadata.Version,
                                                         e.PackageMetadata.Architecture);
 
                 // Since we might be searching for one of many packages in the same feed, we need to check the result corresponds to the request.
-                if (e.Context == packageToFind && packageToFind.Equals(packageMedata))
+                if (e.Context == packageToFind && packageToFind.Equals(feedPackage))
                 {
                     packageFound = true;
                 }

@@ -165,8 +165,8 @@ namespace NationalInstruments.TestStand.Utility
             if (comException != null && comException.ErrorCode == REGDB_E_CLASSNOTREG)
             {
                 //Make a more helpful message
-                string x64xxbitText = Environment.Is64BitProcess ? "64-bit" : "32-bit";
-                errorMessage = String.Format(x64xxbitText + " TestStand {0} must be the active version of TestStand to use the " + x64xxbitText + " " + applicationName + ".", "2016 SP1 (16.1.0.52)");
+                string bitnessText = Environment.Is64BitProcess ? "64-bit" : "32-bit";
+                errorMessage = String.Format(bitnessText + " TestStand {0} must be the active version of TestStand to use the " + bitnessText + " " + applicationName + ".", "2016 SP1 (16.1.0.52)");
             }
 
             displayErrorMessage(applicationName, errorMessage);

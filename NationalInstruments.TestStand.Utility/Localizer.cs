@@ -79,9 +79,9 @@ namespace NationalInstruments.TestStand.Utility
 
             if (toolStripItem.Text != null && toolStripItem.Text.Length > 0)
             {
-                object notUsed;
-                string localizedText = mEngine.GetResourceString(category, toolStripItem.Text, "", out notUsed);
-                if ((bool)notUsed)
+                object found;
+                string localizedText = mEngine.GetResourceString(category, toolStripItem.Text, "", out found);
+                if ((bool)found)
                 {
                     toolStripItem.Text = localizedText;
                 }
@@ -110,9 +110,9 @@ namespace NationalInstruments.TestStand.Utility
 			//Handle controls which don't normally have text to localize, such as TabPage.
 			if (control.Text != null && control.Text.Length > 0)
 			{
-				object notUsed;
-				string localizedText = mEngine.GetResourceString(category, control.Text, "", out notUsed);
-				if ((bool)notUsed)
+				object found;
+				string localizedText = mEngine.GetResourceString(category, control.Text, "", out found);
+				if ((bool)found)
 				{
 					control.Text = localizedText;
 				}
@@ -171,9 +171,9 @@ namespace NationalInstruments.TestStand.Utility
 		
 			if (form.Text.Length > 0)
 			{
-				object notUsed;
-				string localizedText = mEngine.GetResourceString(category, form.Text, "", out notUsed);
-				if ((bool)notUsed)
+				object found;
+				string localizedText = mEngine.GetResourceString(category, form.Text, "", out found);
+				if ((bool)found)
 				{
 					form.Text = localizedText;
 				}
@@ -197,9 +197,9 @@ namespace NationalInstruments.TestStand.Utility
 
 					if (menu.MenuItems[j].Text.Length != 0)
 					{
-						object notUsed;
-						string localizedText = mEngine.GetResourceString(category, menu.MenuItems[j].Text, "", out notUsed);
-						if ((bool)notUsed)
+						object found;
+						string localizedText = mEngine.GetResourceString(category, menu.MenuItems[j].Text, "", out found);
+						if ((bool)found)
 						{
 							menu.MenuItems[j].Text = localizedText;
 						}
@@ -213,9 +213,9 @@ namespace NationalInstruments.TestStand.Utility
 		{
 			if (menuItem.Text.Length != 0)
 			{
-				object notUsed;
-				string localizedText = mEngine.GetResourceString(category, menuItem.Text, "", out notUsed);
-				if ((bool)notUsed)
+				object found;
+				string localizedText = mEngine.GetResourceString(category, menuItem.Text, "", out found);
+				if ((bool)found)
 				{
 					menuItem.Text = localizedText;
 				}
@@ -249,9 +249,9 @@ namespace NationalInstruments.TestStand.Utility
 			{
                 if (icon.Text != null && icon.Text.Length > 0)
                 {
-                    object notUsed;
-                    string localizedText = mEngine.GetResourceString(category, icon.Text, "", out notUsed);
-                    if ((bool)notUsed)
+                    object found;
+                    string localizedText = mEngine.GetResourceString(category, icon.Text, "", out found);
+                    if ((bool)found)
                     {
                         icon.Text = localizedText;
                     }

@@ -127,8 +127,8 @@ namespace NationalInstruments.TestStand.Utility
 
             IntPtr handle = IntPtr.Zero;
             System.Runtime.InteropServices.ComTypes.FILETIME creationTimeFileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
-            System.Runtime.InteropServices.ComTypes.FILETIME lastaccTimeFileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
-            System.Runtime.InteropServices.ComTypes.FILETIME lastwritTimeFileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
+            System.Runtime.InteropServices.ComTypes.FILETIME lastAccessTimeFileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
+            System.Runtime.InteropServices.ComTypes.FILETIME lastWriteTimeFileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
             try
             {
                 // Get the three DateTimes that comprise a FileInfo item:
@@ -144,13 +144,13 @@ namespace NationalInstruments.TestStand.Utility
         
                 // 2) Get the three file times, encoded as FILETIME structs
                 if (!Win32.GetFileTime(handle, ref creationTimeFileTime, 
-                    ref lastaccTimeFileTime, ref lastwritTimeFileTime))
+                    ref lastAccessTimeFileTime, ref lastWriteTimeFileTime))
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
                 // 3) Parse the FILETIME structs into the (internal) DateTimes
                 CreationTime = GetDateTimeFromFileTimeStruct(creationTimeFileTime);
-                LastAccessTime = GetDateTimeFromFileTimeStruct(lastaccTimeFileTime);
-                LastWriteTime = GetDateTimeFromFileTimeStruct(lastwritTimeFileTime);
+                LastAccessTime = GetDateTimeFromFileTimeStruct(lastAccessTimeFileTime);
+                LastWriteTime = GetDateTimeFromFileTimeStruct(lastWriteTimeFileTime);
                 Initialized = true;
 
             }

@@ -449,7 +449,7 @@ namespace NationalInstruments.TestStand.Utility
         bool WriteFile(
             IntPtr hFile,
             byte[] lpBuffer,
-            uint nNumberOfByptesToWrite,
+            uint nNumberOfBytesToWrite,
             out uint numberOfBytesWritten,
             IntPtr lpOverLapped
         );
