@@ -133,7 +133,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                 // Then need to check each item for the installer ID.
                 var detailedItem = await store.GetItemAsync(new StoreParameters { ItemId = result.Id });
                 cancellationToken.ThrowIfCancellationRequested();
-                var matchesInstallerGuid = detailedItem.DownloadItems?.Any(item => item.Installers.Any(installer => installer.Guid == storeInstallerGuid)) ?? null;
+                var matchesInstallerGuid = detailedItem.DownloadItems?.Any(item => item.Installers.Any(installer => installer.Guid == storeInstallerGuid));
                 if (matchesInstallerGuid == true)
                 {
                     storeItems.Add(detailedItem);

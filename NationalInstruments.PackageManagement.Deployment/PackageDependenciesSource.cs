@@ -83,10 +83,10 @@ namespace NationalInstruments.PackageManagement.Deployment
                 case SourceOutputType.Partial:
                     _feeds = await GetPackagesFeeds(packagesToExport, exportInfo);
                     break;
-            case SourceOutputType.AbsolutePartial:
-                var partialFeed = await GenerateAbsolutePartialFeed(packagesToExport, exportInfo);
-                _feeds.Add(partialFeed);
-                break;
+                case SourceOutputType.AbsolutePartial:
+                    var partialFeed = await GenerateAbsolutePartialFeed(packagesToExport, exportInfo);
+                    _feeds.Add(partialFeed);
+                    break;
                 default:
                     throw new System.ArgumentOutOfRangeException(nameof(OutputType));
             }

@@ -260,8 +260,7 @@ namespace NationalInstruments.PackageManagement.Deployment
                 PackageExported,
                 EulaExported,
                 ProxyAuthenticationRequired)
-            { Options = Options }
-            ;
+            { Options = Options };
             exportInfo.DownloadCacheDirectory = DownloadCacheHelpers.GetDownloadCacheDirectory(exportInfo);
 
             using (await PopulateStoreApi(exportInfo))

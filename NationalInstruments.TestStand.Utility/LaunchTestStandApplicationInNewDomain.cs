@@ -21,7 +21,7 @@ namespace NationalInstruments.TestStand.Utility
         public delegate int MainEntryPointDelegateWithArgsReturnCode(string[] args);
 
         // COM error returned when the required class is not registered
-        private const int REGDB_E_CLASSNOTREG = unchecked((int)0x80040154);
+        private const int REGDB_E_CLASSNOTREG = unchecked((int)Win32.REGDB_E_CLASSNOTREG);
 
         [Obsolete("This method can throw exceptions when using an old 32-bit Engine. Use LaunchProtected instead.")]
         public static void Launch(MainEntryPointDelegateWithArgs entryPoint, string[] args)
@@ -74,8 +74,7 @@ namespace NationalInstruments.TestStand.Utility
                 try
                 {
                     domain = AppDomain.CreateDomain("TestStandAppDomain");
-                    Object o = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName);
-                    TestStandApplication testStandApplication = o as TestStandApplication;
+                    TestStandApplication testStandApplication = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName) as TestStandApplication;
                     retVal = testStandApplication.CallEntryPointReturnCode(entryPoint, args);
                 }
                 finally
@@ -105,8 +104,7 @@ namespace NationalInstruments.TestStand.Utility
             try
             {
                 domain = AppDomain.CreateDomain("TestStandAppDomain");
-                Object o = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName);
-                TestStandApplication testStandApplication = o as TestStandApplication;
+                TestStandApplication testStandApplication = domain.CreateInstanceFromAndUnwrap(Assembly.GetExecutingAssembly().Location, typeof(TestStandApplication).FullName) as TestStandApplication;
 
                 if (entryPoint != null)
                 {

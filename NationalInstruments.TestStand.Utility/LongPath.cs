@@ -296,8 +296,7 @@ namespace NationalInstruments.TestStand.Utility
 		// INHERITS .NET, PERFORMS MICRO POST-PROCESS
         public static String GetFullPath(String path)
         {
-            String s = Win32Wrap.GetLongPathNameW_Long(path);
-            return s;
+            return Win32Wrap.GetLongPathNameW_Long(path);
         }
 
 		//

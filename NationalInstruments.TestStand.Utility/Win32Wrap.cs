@@ -50,8 +50,7 @@ namespace NationalInstruments.TestStand.Utility
 
         public static IntPtr FindWindow(string windowTitle = "")
         {
-            var hWnd = Win32.FindWindow(IntPtr.Zero, windowTitle);
-            return hWnd;
+            return Win32.FindWindow(IntPtr.Zero, windowTitle);
         }
 
         public static IntPtr SendStringMessage(System.Runtime.InteropServices.HandleRef windowHandle, uint messageCode = 0x0400, string messageString = "")
@@ -85,13 +84,13 @@ namespace NationalInstruments.TestStand.Utility
             }
             else
             {
-                alreadyExists = (int)ERROR_ALREADY_EXISTS == System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                alreadyExists = ERROR_ALREADY_EXISTS == System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             }
 
             return mutex;
         }
 
-        public static bool WaitForSingleObject(IntPtr mutex, uint timeout = 0xFFFFFFFF)
+        public static bool WaitForSingleObject(IntPtr mutex, uint timeout = Win32.INFINITE)
         {
             uint waitResult = Win32.WaitForSingleObject(mutex, timeout);
 
