@@ -96,9 +96,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         /// </summary>
         public Task<List<MediaFeedDefinition>> GetFeeds(PackageMetadata packageMetadata, IFeedLocatorInformation feedLocatorInfo)
         {
-            string packageName = packageMetadata.PackageName;
-            string packageVersion = packageMetadata.Version;
-            return ThrowFeedException(packageName, packageVersion, feedLocatorInfo.PackageManager);
+            return ThrowFeedException(packageMetadata.PackageName, packageMetadata.Version, feedLocatorInfo.PackageManager);
         }
 
         /// <summary>
@@ -107,9 +105,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         /// </summary>
         public Task<List<MediaFeedDefinition>> GetFeeds(PackageId packageId, IFeedLocatorInformation feedLocatorInfo)
         {
-            string packageName = packageId.PackageName;
-            string packageVersion = packageId.Version;
-            return ThrowFeedException(packageName, packageVersion, feedLocatorInfo.PackageManager);
+            return ThrowFeedException(packageId.PackageName, packageId.Version, feedLocatorInfo.PackageManager);
         }
 
         /// <summary>

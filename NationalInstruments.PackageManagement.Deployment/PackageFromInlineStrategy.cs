@@ -103,9 +103,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         /// </summary>
         public Task<List<MediaFeedDefinition>> GetFeeds(PackageMetadata packageMetadata, IFeedLocatorInformation feedLocatorInfo)
         {
-            string packageName = packageMetadata.PackageName;
-            string packageVersion = packageMetadata.Version;
-            return ThrowFeedException(packageName, packageVersion, feedLocatorInfo.PackageManager);
+            return ThrowFeedException(packageMetadata.PackageName, packageMetadata.Version, feedLocatorInfo.PackageManager);
         }
 
         /// <summary>
@@ -114,9 +112,7 @@ namespace NationalInstruments.PackageManagement.Deployment
         /// </summary>
         public Task<List<MediaFeedDefinition>> GetFeeds(PackageId packageId, IFeedLocatorInformation feedLocatorInfo)
         {
-            string packageName = packageId.PackageName;
-            string packageVersion = packageId.Version;
-            return ThrowFeedException(packageName, packageVersion, feedLocatorInfo.PackageManager);
+            return ThrowFeedException(packageId.PackageName, packageId.Version, feedLocatorInfo.PackageManager);
         }
 
         private Task<List<MediaFeedDefinition>> ThrowFeedException(string packageName, string packageVersion, PackageManager packageManager)
